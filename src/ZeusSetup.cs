@@ -8,7 +8,7 @@ using System.Windows.Forms;
 
 internal static class ZeusSetup
 {
-    private const string ExpectedPayloadSha256 = "860c1d7c78f01b9df16c8240789b4840d0978331c48b80326945be627e2e26c5";
+    private const string ExpectedPayloadSha256 = "a2b34ab2e7aed50d652601704d97177b898c83594504ee946e37012ac82ca5e4";
 
     [STAThread]
     private static int Main()
